@@ -54,9 +54,9 @@ namespace LanmeLio.NewBattery
                 // The ratio is capped at 9.99, so a tiny label figure can't print more than 999
                 // percent.
                 headline = "It holds " + Fmt.WattHours(v.FullWh.Value) + ": " + Fmt.Percent(Math.Min(ratio, 9.99), 0) + " of the " + Fmt.WattHours(v.ClaimWh.Value) + " promised.";
-                // At 0.92 or above the tone is Ok, from 0.82 it is Caution, and below that it is
+                // At 0.92 or above the tone is Good, from 0.82 it is Warn, and below that it is
                 // Bad. For example, 49.87 Wh held against 68 Wh promised gives 0.73, which is Bad.
-                headlineTone = ratio >= 0.92 ? Tone.Ok : (ratio >= 0.82 ? Tone.Caution : Tone.Bad);
+                headlineTone = ratio >= 0.92 ? Tone.Good : (ratio >= 0.82 ? Tone.Warn : Tone.Bad);
             }
             else if (v.FullWh != null)
             {

@@ -130,7 +130,7 @@ namespace LanmeLio.NewBattery
             if (count <= 1) { LayoutChildren(); Invalidate(); return; }
             for (int i = 0; i < count; i++)
             {
-                var b = new FlatButton(T, "Battery " + (i + 1), i == selected ? ButtonKind.Default : ButtonKind.Secondary);
+                var b = new FlatButton(T, "Battery " + (i + 1), i == selected ? ButtonKind.Primary : ButtonKind.Secondary);
                 b.Compact = true;
                 // A for loop shares one variable across iterations, so the closure needs its own
                 // copy or every button would report count.

@@ -35,6 +35,43 @@ namespace LanmeLio.NewBattery
         }
     }
 
+    internal sealed class BatteryInfo
+    {
+        public string Name { get; set; }
+        public string Maker { get; set; }
+        public string Chemistry { get; set; }
+        public long? DesignMWh { get; set; }
+        public long? FullMWh { get; set; }
+        public long? VoltageMV { get; set; }
+        public long? DesignVoltageMV { get; set; }
+        public int? Cycles { get; set; }
+        public int? ChargePercent { get; set; }
+        // True when the cycle count came from the battery report rather than WMI.
+        public bool CyclesFromHistory { get; set; }
+        public bool? OnAc { get; set; }
+        public DateTime? Manufactured { get; set; }
+    }
+
+    // One session of the battery report's capacity history.
+    internal sealed class HistoryPoint
+    {
+        public DateTime Start { get; set; }
+        public long DesignMWh { get; set; }
+        public long FullMWh { get; set; }
+        public int? Cycles { get; set; }
+    }
+
+    // What BatteryHistory.Analyze learned about the last battery change.
+    internal sealed class InstallInfo
+    {
+        public DateTime? HistoryFrom { get; set; }
+        public DateTime? InstalledOn { get; set; }
+        public bool ChangeFound { get; set; }
+        public long? PreviousDesignMWh { get; set; }
+        public long? PreviousFullMWh { get; set; }
+        public int? CyclesWhenInstalled { get; set; }
+    }
+
     internal static class BatteryHistory
     {
         public static InstallInfo Analyze(List<HistoryPoint> history, BatteryInfo b, DateTime now)
