@@ -90,7 +90,7 @@ namespace LanmeLio.Kit
         {
             const string root = @"root\cimv2";
             var m = new MachineInfo();
-            List<Dictionary<string, object>> cs = Wmi.Query(root, "SELECT Manufacturer, Model, SystemFamily, SystemSKUNumber, PCSystemType FROM Win32_ComputerSystem", 10000);
+            List<Dictionary<string, object>> cs = Wmi.Query(root, "SELECT * FROM Win32_ComputerSystem", 10000);
             Dictionary<string, object> c = cs.FirstOrDefault();
             m.Manufacturer = Wmi.Str(c, "Manufacturer");
             m.Model = Wmi.Str(c, "Model");
