@@ -64,7 +64,6 @@ namespace LanmeLio.Kit
         {
             object v = Get(row, name);
             if (v == null) return null;
-            if (v is bool) return (bool)v;
             try { return Convert.ToBoolean(v, System.Globalization.CultureInfo.InvariantCulture); }
             catch (FormatException) { return null; }
             catch (InvalidCastException) { return null; }
