@@ -386,7 +386,7 @@ namespace LanmeLio.NewBattery
                     : ": the previous battery was designed for " + N1(install.PreviousDesignMWh.Value / 1000.0)
                       + " Wh and held " + N1((install.PreviousFullMWh ?? 0) / 1000.0) + " Wh at the end.")){ Penalty = 0 });
             }
-            else if (install != null && install.HistoryFrom != null && (now - install.HistoryFrom.Value).TotalDays > 45)
+            else if (install != null && !install.ChangeFound && install.HistoryFrom != null && (now - install.HistoryFrom.Value).TotalDays > 45)
             {
                 // Reported only once history spans more than 45 days, so a short history is not
                 // read as "no change".
