@@ -238,7 +238,7 @@ namespace LanmeLio.NewBattery
                 int y = last.Bottom + T.S(14);
                 Color ink = noteTone == Tone.Neutral ? Palette.Muted : Palette.Ink(noteTone);
                 if (T.Icons != null)
-                    Ui.TextAt(g, noteTone == Tone.Warn ? "\uE7BA" : "\uE946", T.Icons, ink, Pad, y + T.S(1));
+                    Ui.TextAt(g, noteTone == Tone.Warn ? Glyphs.Warning : Glyphs.Info, T.Icons, ink, Pad, y + T.S(1));
                 Ui.Wrapped(g, note, T.Small, ink, new Rectangle(Pad + T.S(24), y, inner - T.S(24), Ui.WrappedHeight(note, T.Small, inner - T.S(24))));
             }
         }

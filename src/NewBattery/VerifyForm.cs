@@ -40,7 +40,7 @@ namespace LanmeLio.NewBattery
         public MainWindow(string[] args) : base(AppMark)
         {
             demo = KitProgram.HasFlag(args, "--demo");
-            demoCase = KitProgram.Option(args, "--demo-case") ?? "suspicious";
+            demoCase = KitProgram.Option(args, "--demo-case") ?? Demo.Suspicious;
             InitialSize = new Size(1180, 800);
             PrivacyText = "The app reads the battery's capacity, cycle count, chemistry, maker and part name "
                         + "from Windows on this PC. It never reads the battery's serial number, your user or "
@@ -48,11 +48,11 @@ namespace LanmeLio.NewBattery
                         + "you click Save or Copy. Links open lanmelio.com in your browser with the laptop model "
                         + "and battery part number.";
 
-            copyButton = AddHeaderButton("Copy report", "\uE8C8", ButtonKind.Secondary,
+            copyButton = AddHeaderButton("Copy report", Glyphs.Copy, ButtonKind.Secondary,
                 "Copy the report for the seller as text", CopyReport);
-            AddHeaderButton("Save report", "\uE74E", ButtonKind.Secondary,
+            AddHeaderButton("Save report", Glyphs.Save, ButtonKind.Secondary,
                 "Save the report as an image (PNG) or text file", SaveReport);
-            AddHeaderButton("Refresh", "\uE72C", ButtonKind.Secondary,
+            AddHeaderButton("Refresh", Glyphs.Refresh, ButtonKind.Secondary,
                 "Read the battery again (F5)", Start);
             AddStandardButtons(SitePath);
 
@@ -103,7 +103,7 @@ namespace LanmeLio.NewBattery
                 {
                     KitProgram.LogError(ex);
                     ShowMessage(Tone.Bad, "Could not read the battery", ex.Message)
-                        .AddAction("Try again", ButtonKind.Primary, "\uE72C", Start);
+                        .AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, Start);
                     Relayout();
                 });
         }
@@ -128,8 +128,8 @@ namespace LanmeLio.NewBattery
                     + "how the check works, open the demo with a sample battery.");
                 // This switches the window to demo for good, so later Refresh clicks reload the
                 // demo instead of reading Windows.
-                message.AddAction("Show demo", ButtonKind.Primary, "\uE768", delegate { demo = true; demoCase = "suspicious"; Start(); });
-                message.AddAction("Try again", ButtonKind.Secondary, "\uE72C", Start);
+                message.AddAction("Show demo", ButtonKind.Primary, Glyphs.Play, delegate { demo = true; demoCase = Demo.Suspicious; Start(); });
+                message.AddAction("Try again", ButtonKind.Secondary, Glyphs.Refresh, Start);
                 Relayout();
                 ContentReady();
                 return;
@@ -152,7 +152,7 @@ namespace LanmeLio.NewBattery
         void LoadDemo(string kind)
         {
             // Any case other than "genuine", including null, shows the suspicious sample.
-            demoCase = string.Equals(kind, "genuine", StringComparison.OrdinalIgnoreCase) ? "genuine" : "suspicious";
+            demoCase = string.Equals(kind, Demo.Genuine, StringComparison.OrdinalIgnoreCase) ? Demo.Genuine : Demo.Suspicious;
             snap = Demo.Create(demoCase);
             selected = 0;
             claimCard.SetBatteries(1, 0);
@@ -183,12 +183,12 @@ namespace LanmeLio.NewBattery
 
             if (snap.IsDemo)
             {
-                bool genuine = snap.DemoCase == "genuine";
+                bool genuine = snap.DemoCase == Demo.Genuine;
                 notice.Set(Tone.Warn, "Demo data — a sample " + (model ?? "laptop") + " with "
                     + (genuine ? "a genuine new battery" : "a suspicious \"new\" battery")
                     + ". Edit the fields to see how the checks react.",
                     genuine ? "Show a suspicious battery" : "Show a genuine battery",
-                    delegate { LoadDemo(genuine ? "suspicious" : "genuine"); });
+                    delegate { LoadDemo(genuine ? Demo.Suspicious : Demo.Genuine); });
             }
             else if (snap.Batteries.Count > 1)
             {
@@ -301,9 +301,9 @@ namespace LanmeLio.NewBattery
         static Item ToItem(Check c)
         {
             Item i = new Item(c.Tone, c.Title, c.Detail);
-            // Info checks get one glyph unless the title starts with "Part name". Good checks, and
-            // "Part name" Info checks, get the other glyph. Bad and Warn keep the Item default.
-            if (c.Tone == Tone.Info || c.Tone == Tone.Good) i.Glyph = c.Tone == Tone.Info && !c.Title.StartsWith("Part name") ? "\uE823" : "\uE946";
+            // Info checks get the clock glyph unless the title starts with "Part name". Good checks,
+            // and "Part name" Info checks, get the info glyph. Bad and Warn keep the Item default.
+            if (c.Tone == Tone.Info || c.Tone == Tone.Good) i.Glyph = c.Tone == Tone.Info && !c.Title.StartsWith("Part name") ? Glyphs.Clock : Glyphs.Info;
             if (!string.IsNullOrEmpty(c.Value)) i.Value = c.Value;
             if (!string.IsNullOrEmpty(c.Chip)) i.Chip(c.Chip, c.Tone);
             return i;
@@ -314,18 +314,18 @@ namespace LanmeLio.NewBattery
             var list = new List<Item>();
             if (v.Tone == Tone.Bad || v.Tone == Tone.Warn)
                 list.Add(new Item(Tone.Info, "Send the report to the seller", "Copy it as text or save it as an image, and attach it to your message or return request.")
-                    { Glyph = "\uE72D" }.WithAction("Copy report", "\uE8C8", CopyReport));
+                    { Glyph = Glyphs.Share }.WithAction("Copy report", Glyphs.Copy, CopyReport));
             if (v.Tone == Tone.Bad)
                 list.Add(new Item(Tone.Info, "Ask for a refund or a genuine part", "Marketplaces accept returns for items not as described. Keep the battery as it is: do not open, bend or puncture it.")
-                    { Glyph = "\uEA18" });
+                    { Glyph = Glyphs.Shield });
             if (v.ClaimWh == null)
                 list.Add(new Item(Tone.Info, "Type the capacity from the label", "It is printed on the battery (mAh or Wh, plus the voltage) and in the listing. The check then compares it with the battery.")
-                    { Glyph = "\uE765" }.WithAction("Type it", "\uE8E5", delegate { claimCard.FocusCapacity(); ScrollToTop(); }));
+                    { Glyph = Glyphs.Keyboard }.WithAction("Type it", Glyphs.Open, delegate { claimCard.FocusCapacity(); ScrollToTop(); }));
             list.Add(new Item(Tone.Info, "Check again after a full charge", "Charge to 100%, use the laptop until about 10%, then charge again and click Refresh. The capacity settles after the first full cycle.")
-                { Glyph = "\uE850" }.WithAction("Refresh", "\uE72C", Start));
+                { Glyph = Glyphs.Battery }.WithAction("Refresh", Glyphs.Refresh, Start));
             if (v.Tone == Tone.Good)
                 list.Add(new Item(Tone.Info, "Keep the report with your receipt", "Useful if the battery wears out early and you need the warranty.")
-                    { Glyph = "\uE74E" }.WithAction("Save report", "\uE74E", SaveReport));
+                    { Glyph = Glyphs.Save }.WithAction("Save report", Glyphs.Save, SaveReport));
             return list;
         }
 
@@ -418,7 +418,7 @@ namespace LanmeLio.NewBattery
             try
             {
                 bool demo = KitProgram.HasFlag(args, "--demo");
-                string dcase = KitProgram.Option(args, "--demo-case") ?? "suspicious";
+                string dcase = KitProgram.Option(args, "--demo-case") ?? Demo.Suspicious;
                 Snapshot snap = demo ? Demo.Create(dcase) : BatteryReader.Collect();
                 Claim claim = demo ? Demo.ClaimFor(dcase) : new Claim();
                 // Each option overrides only its own field, on top of the demo's claim or an empty
