@@ -59,11 +59,10 @@ namespace LanmeLio.NewBattery
             f.Box.ForeColor = Palette.Text;
             f.Box.MaxLength = max;
             f.Box.AccessibleName = label;
-            var captured = f;
             // The cue needs a window handle, so it is sent whenever a handle is created; a
             // recreated handle would otherwise lose it. wParam 1 keeps the cue shown while
             // focused.
-            f.Box.HandleCreated += delegate { SendMessage(captured.Box.Handle, EM_SETCUEBANNER, (IntPtr)1, captured.Cue); };
+            f.Box.HandleCreated += delegate { SendMessage(f.Box.Handle, EM_SETCUEBANNER, (IntPtr)1, f.Cue); };
             f.Box.TextChanged += delegate
             {
                 // Load sets Text while loading is true, so filling the boxes raises no Changed.

@@ -70,22 +70,20 @@ namespace LanmeLio.NewBattery
             s.Batteries.Add(b);
 
             // Half a year of weekly points, then the last six days.
-            DateTime now = Today;
             // Weekly points run from day -182 to day -14. In both cases they carry 68000 mWh
             // design, full falling from 44300 to 41420, and cycles from 412 to 484.
-            DateTime day = now.Date.AddDays(-182);
+            DateTime day = Today.Date.AddDays(-182);
             for (int row = 0; row < 25; row++)
             {
                 s.History.Add(Point(day.AddDays(7 * row), 68000, 44300 - row * 120, 412 + row * 3));
             }
-            DateTime daily = Today;
-            DateTime run = daily.Date.AddDays(-5);
+            DateTime run = Today.Date.AddDays(-5);
             for (int row = 0; row < 6; row++)
             {
                 if (genuine)
                 {
                     // Integer division gives cycles 1, 1, 2, 2, 3, 3, ending at the battery's 3.
-                    s.History.Add(Point(run.AddDays(row), 68000, 68420, row == 0 ? 1 : 1 + row / 2));
+                    s.History.Add(Point(run.AddDays(row), 68000, 68420, 1 + row / 2));
                 }
                 else
                 {

@@ -154,7 +154,6 @@ namespace LanmeLio.NewBattery
             Ui.Smooth(g);
             int pad = t.S(32);
             int w = width - pad * 2;
-            int y = pad;
 
             if (draw)
             {
@@ -166,9 +165,8 @@ namespace LanmeLio.NewBattery
                     + (m != null && m.DisplayName != null ? "  ·  " + m.DisplayName : ""),
                     t.Small, Palette.Muted, pad + t.S(62), t.S(54));
             }
-            // The header is a fixed 96 high, so y skips past it in both passes. The pad set above
-            // is replaced here.
-            y = t.S(96) + t.S(22);
+            // The header is a fixed 96 high, so y starts past it in both passes.
+            int y = t.S(96) + t.S(22);
 
             // The verdict band.
             int summaryH = Ui.WrappedHeight(v.Summary, t.Body, w - t.S(160));
