@@ -245,14 +245,14 @@ namespace LanmeLio.NewBattery
         {
             if (!code.HasValue || code.Value <= 0 || code.Value > 0xFFFFFFFFL) return null;
             byte[] bytes = BitConverter.GetBytes((uint)code.Value);
-            var sb = new List<char>();
+            var chars = new List<char>();
             foreach (byte b in bytes)
             {
                 if (b == 0) continue;
                 if (b < 32 || b > 126) return null;
-                sb.Add((char)b);
+                chars.Add((char)b);
             }
-            string s = new string(sb.ToArray()).Trim();
+            string s = new string(chars.ToArray()).Trim();
             return s.Length == 0 ? null : s;
         }
 
